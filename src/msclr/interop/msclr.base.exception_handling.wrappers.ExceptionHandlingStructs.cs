@@ -69,6 +69,16 @@ namespace msclr.interop
     {
         private unsafe sbyte* _ptr;
 
+        ///
+        /// Copies the String _from_object to a new narrow pointer at *_to_object.
+        ///
+        public unsafe NativeBufferHandle(sbyte** _to_object, String _from_object)
+        {
+            // Allocates an unmanaged narrow copy of the string, freed by CleanUpString on dispose.
+            _ptr = (sbyte*)Marshal.StringToHGlobalAnsi(_from_object).ToPointer();
+            *_to_object = _ptr;
+        }
+
         private unsafe void _clean_up_impl()
         {
             NativeRuntime.CleanUpString(_ptr);
