@@ -345,16 +345,15 @@ namespace VtpControl.ControlServerModuleLoader
     public class VtpApplicationInfoListManaged : System.IDisposable
     {
         /// <summary>
-        /// A 12-byte native vector made of three 32-bit pointers, first, last and end of capacity,
-        /// which assumes a 32-bit process.
+        /// A native vector made of three pointers, first, last and end of capacity.
         /// </summary>
         private unsafe std.VtpApplicationInfoVector* mWrapped;
 
         public unsafe VtpApplicationInfoListManaged(std.VtpApplicationInfoVector* @ref)
         {
-            // The copy is guarded the same way as the single record: the raw 12 bytes are freed if
+            // The copy is guarded the same way as the single record: the raw vector is freed if
             // CopyApplicationInfoVector throws.
-            std.VtpApplicationInfoVector* memory = (std.VtpApplicationInfoVector*)NativeRuntime.@new(12u);
+            std.VtpApplicationInfoVector* memory = (std.VtpApplicationInfoVector*)NativeRuntime.@new((uint)sizeof(std.VtpApplicationInfoVector));
             bool constructed = false;
             std.VtpApplicationInfoVector* copy;
             try
@@ -366,7 +365,7 @@ namespace VtpControl.ControlServerModuleLoader
             {
                 if (!constructed)
                 {
-                    NativeRuntime.delete(memory, 12u);
+                    NativeRuntime.delete(memory, (uint)sizeof(std.VtpApplicationInfoVector));
                 }
             }
             mWrapped = copy;
@@ -375,12 +374,12 @@ namespace VtpControl.ControlServerModuleLoader
         public unsafe VtpApplicationInfoListManaged()
         {
             // The empty list zeroes all three pointers, so ToArray yields a zero-length array.
-            std.VtpApplicationInfoVector* vector = (std.VtpApplicationInfoVector*)NativeRuntime.@new(12u);
+            std.VtpApplicationInfoVector* vector = (std.VtpApplicationInfoVector*)NativeRuntime.@new((uint)sizeof(std.VtpApplicationInfoVector));
             if (vector != null)
             {
-                *(int*)vector = 0;
-                *(int*)((byte*)vector + 4) = 0;
-                *(int*)((byte*)vector + 8) = 0;
+                *(byte**)vector = null;
+                *(byte**)((byte*)vector + sizeof(byte*)) = null;
+                *(byte**)((byte*)vector + 2 * sizeof(byte*)) = null;
             }
             mWrapped = vector;
         }
@@ -390,9 +389,9 @@ namespace VtpControl.ControlServerModuleLoader
             std.VtpApplicationInfoVector* vector = mWrapped;
             if (vector != null)
             {
-                // Destroys the elements and releases the buffer before freeing the 12-byte header.
+                // Destroys the elements and releases the buffer before freeing the vector itself.
                 NativeRuntime.DestroyApplicationInfoVector(vector);
-                NativeRuntime.delete(vector, 12u);
+                NativeRuntime.delete(vector, (uint)sizeof(std.VtpApplicationInfoVector));
                 mWrapped = null;
             }
         }
@@ -406,12 +405,12 @@ namespace VtpControl.ControlServerModuleLoader
             std.VtpApplicationInfoVector* vector = mWrapped;
             // The element count is (last - first) / 252; for example 756 bytes between the
             // pointers gives 3 entries.
-            VtpApplicationInfoManaged[] res = new VtpApplicationInfoManaged[(*(int*)((byte*)vector + 4) - *(int*)vector) / 252];
-            for (uint i = 0u; i < (uint)((*(int*)((byte*)vector + 4) - *(int*)vector) / 252); i++)
+            VtpApplicationInfoManaged[] res = new VtpApplicationInfoManaged[(*(byte**)((byte*)vector + sizeof(byte*)) - *(byte**)vector) / 252];
+            for (uint i = 0u; i < (uint)((*(byte**)((byte*)vector + sizeof(byte*)) - *(byte**)vector) / 252); i++)
             {
                 // Each element's address is first + i * 252. Every wrapper copies its element, so
                 // the returned array stays valid after this list is disposed.
-                VtpApplicationInfo* pointer = (VtpApplicationInfo*)(*(int*)vector + (int)i * 252);
+                VtpApplicationInfo* pointer = (VtpApplicationInfo*)(*(byte**)vector + (int)i * 252);
                 res[(int)i] = new VtpApplicationInfoManaged(pointer);
                 vector = mWrapped;
             }
@@ -449,7 +448,7 @@ namespace VtpControl.ControlServerModuleLoader
 
         public unsafe VtpApplicationProcessInfoListManaged(std.VAppProcessInformationVector* @ref)
         {
-            std.VAppProcessInformationVector* memory = (std.VAppProcessInformationVector*)NativeRuntime.@new(12u);
+            std.VAppProcessInformationVector* memory = (std.VAppProcessInformationVector*)NativeRuntime.@new((uint)sizeof(std.VAppProcessInformationVector));
             bool constructed = false;
             std.VAppProcessInformationVector* copy;
             try
@@ -461,7 +460,7 @@ namespace VtpControl.ControlServerModuleLoader
             {
                 if (!constructed)
                 {
-                    NativeRuntime.delete(memory, 12u);
+                    NativeRuntime.delete(memory, (uint)sizeof(std.VAppProcessInformationVector));
                 }
             }
             mWrapped = copy;
@@ -469,12 +468,12 @@ namespace VtpControl.ControlServerModuleLoader
 
         public unsafe VtpApplicationProcessInfoListManaged()
         {
-            std.VAppProcessInformationVector* vector = (std.VAppProcessInformationVector*)NativeRuntime.@new(12u);
+            std.VAppProcessInformationVector* vector = (std.VAppProcessInformationVector*)NativeRuntime.@new((uint)sizeof(std.VAppProcessInformationVector));
             if (vector != null)
             {
-                *(int*)vector = 0;
-                *(int*)((byte*)vector + 4) = 0;
-                *(int*)((byte*)vector + 8) = 0;
+                *(byte**)vector = null;
+                *(byte**)((byte*)vector + sizeof(byte*)) = null;
+                *(byte**)((byte*)vector + 2 * sizeof(byte*)) = null;
             }
             mWrapped = vector;
         }
@@ -485,7 +484,7 @@ namespace VtpControl.ControlServerModuleLoader
             if (vector != null)
             {
                 NativeRuntime.DestroyProcessInformationVector(vector);
-                NativeRuntime.delete(vector, 12u);
+                NativeRuntime.delete(vector, (uint)sizeof(std.VAppProcessInformationVector));
                 mWrapped = null;
             }
         }
@@ -499,12 +498,12 @@ namespace VtpControl.ControlServerModuleLoader
             std.VAppProcessInformationVector* vector = mWrapped;
             // The element count is (last - first) / 300; for example 600 bytes between the
             // pointers gives 2 entries.
-            VAppProcessInformationManaged[] res = new VAppProcessInformationManaged[(*(int*)((byte*)vector + 4) - *(int*)vector) / 300];
-            for (uint i = 0u; i < (uint)((*(int*)((byte*)vector + 4) - *(int*)vector) / 300); i++)
+            VAppProcessInformationManaged[] res = new VAppProcessInformationManaged[(*(byte**)((byte*)vector + sizeof(byte*)) - *(byte**)vector) / 300];
+            for (uint i = 0u; i < (uint)((*(byte**)((byte*)vector + sizeof(byte*)) - *(byte**)vector) / 300); i++)
             {
-                // The element address is first + i * 300. The wrappers built from it hold no copy,
-                // so they point into this list's buffer.
-                VAppProcessInformation* pointer = (VAppProcessInformation*)(*(int*)vector + (int)i * 300);
+                // The element address is first + i * 300. Every wrapper copies its element, so
+                // the returned array stays valid after this list is disposed.
+                VAppProcessInformation* pointer = (VAppProcessInformation*)(*(byte**)vector + (int)i * 300);
                 res[(int)i] = new VAppProcessInformationManaged(pointer);
                 vector = mWrapped;
             }
