@@ -72,7 +72,7 @@ namespace ControlServerModuleLoader.Tests
             *((byte*)info + 121) = active ? (byte)1 : (byte)0;
         }
 
-        private static Object[] Read(VtpApplicationInfoManaged app)
+        internal static Object[] Read(VtpApplicationInfoManaged app)
         {
             return new Object[] { app.ApplicationId, app.InstallationFolder, app.ExecPath, app.AutostartCmdLine, app.AutoStartMode, app.Partition, app.Exclusive, app.Active };
         }
