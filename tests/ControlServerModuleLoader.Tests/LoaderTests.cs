@@ -21,7 +21,7 @@ namespace ControlServerModuleLoader.Tests
         /// <summary>
         /// Unloads every module and starts the stand-in anew with an empty log.
         /// </summary>
-        public static void Reset()
+        internal static void Reset()
         {
             ControlServer.ControlServer.Execute("unloadall");
             ControlServer.ControlServer.Start("apps.txt", false);
@@ -97,12 +97,12 @@ namespace ControlServerModuleLoader.Tests
             Assert.Equal("false", ControlServer.ControlServer.Execute("adapter wlan0"));
         }
 
-        public static String Load(Type module)
+        internal static String Load(Type module)
         {
             return ControlServer.ControlServer.Execute("load " + mPath + " " + module.FullName);
         }
 
-        public static String Log()
+        internal static String Log()
         {
             lock (ControlServer.ControlServer.mLog)
             {
