@@ -638,7 +638,7 @@ namespace VtpControl.ControlServerModuleLoader
         public unsafe Boolean LoadModule(String assemblyName, String typeName, IVtpCsServerApi api)
         {
             // Any exception, including one thrown by the module's constructor, is caught below and
-            // reported through api. That report itself throws if api is null.
+            // reported through api when there is one.
             try
             {
                 if (api != null)
@@ -696,7 +696,7 @@ namespace VtpControl.ControlServerModuleLoader
                 }
                 // Shutdown is optional; without it, unloading only drops the record.
                 MethodInfo stopMethod = type.GetMethod("Shutdown", bindingFlags);
-                if (stopMethod == null)
+                if (stopMethod == null && api != null)
                 {
                     api.LogWarningMessage(new String(NativeRuntime.LogSource), "getting method 'Stop' failed", new Object[0]);
                 }
@@ -717,7 +717,10 @@ namespace VtpControl.ControlServerModuleLoader
             }
             catch (Exception e)
             {
-                api.LogErrorMessage(new String(NativeRuntime.LogSource), "{0}", new Object[] { e });
+                if (api != null)
+                {
+                    api.LogErrorMessage(new String(NativeRuntime.LogSource), "{0}", new Object[] { e });
+                }
                 return false;
             }
             return true;
@@ -832,11 +835,17 @@ namespace VtpControl.ControlServerModuleLoader
                 startInfo = (ModuleInfo)data;
                 startMethodInfo = startInfo.mStartMethodInfo;
                 Object module = startInfo.mModule;
-                startInfo.mApi.LogInfoMessage(new String(NativeRuntime.LogSource), "starting module function {0}.{1}", new Object[] { startMethodInfo.DeclaringType, startMethodInfo.Name });
+                if (startInfo.mApi != null)
+                {
+                    startInfo.mApi.LogInfoMessage(new String(NativeRuntime.LogSource), "starting module function {0}.{1}", new Object[] { startMethodInfo.DeclaringType, startMethodInfo.Name });
+                }
                 // A static Main is invoked with a null target; any exception it throws arrives
                 // wrapped in TargetInvocationException.
                 startMethodInfo.Invoke(module, null);
-                startInfo.mApi.LogInfoMessage(new String(NativeRuntime.LogSource), "module function {0}.{1} returned", new Object[] { startMethodInfo.DeclaringType, startMethodInfo.Name });
+                if (startInfo.mApi != null)
+                {
+                    startInfo.mApi.LogInfoMessage(new String(NativeRuntime.LogSource), "module function {0}.{1} returned", new Object[] { startMethodInfo.DeclaringType, startMethodInfo.Name });
+                }
             }
             catch (Exception e)
             {
