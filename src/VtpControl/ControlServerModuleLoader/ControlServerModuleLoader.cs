@@ -93,9 +93,8 @@ namespace VtpControl.ControlServerModuleLoader
         {
             get
             {
-                // Reads a 32-bit int at byte offset 264 of the 300-byte native record and
-                // reinterprets it as unsigned.
-                return (uint)(*(int*)((byte*)Native() + 264));
+                // Reads a 32-bit unsigned int at byte offset 264 of the 300-byte native record.
+                return *(uint*)((byte*)Native() + 264);
             }
         }
 
@@ -406,13 +405,12 @@ namespace VtpControl.ControlServerModuleLoader
             // The element count is (last - first) / 252; for example 756 bytes between the
             // pointers gives 3 entries.
             VtpApplicationInfoManaged[] res = new VtpApplicationInfoManaged[(*(byte**)((byte*)vector + sizeof(byte*)) - *(byte**)vector) / 252];
-            for (uint i = 0u; i < (uint)((*(byte**)((byte*)vector + sizeof(byte*)) - *(byte**)vector) / 252); i++)
+            for (int i = 0; i < res.Length; i++)
             {
                 // Each element's address is first + i * 252. Every wrapper copies its element, so
                 // the returned array stays valid after this list is disposed.
-                VtpApplicationInfo* pointer = (VtpApplicationInfo*)(*(byte**)vector + (int)i * 252);
-                res[(int)i] = new VtpApplicationInfoManaged(pointer);
-                vector = mWrapped;
+                VtpApplicationInfo* pointer = (VtpApplicationInfo*)(*(byte**)vector + i * 252);
+                res[i] = new VtpApplicationInfoManaged(pointer);
             }
             return res;
         }
@@ -499,13 +497,12 @@ namespace VtpControl.ControlServerModuleLoader
             // The element count is (last - first) / 300; for example 600 bytes between the
             // pointers gives 2 entries.
             VAppProcessInformationManaged[] res = new VAppProcessInformationManaged[(*(byte**)((byte*)vector + sizeof(byte*)) - *(byte**)vector) / 300];
-            for (uint i = 0u; i < (uint)((*(byte**)((byte*)vector + sizeof(byte*)) - *(byte**)vector) / 300); i++)
+            for (int i = 0; i < res.Length; i++)
             {
                 // The element address is first + i * 300. Every wrapper copies its element, so
                 // the returned array stays valid after this list is disposed.
-                VAppProcessInformation* pointer = (VAppProcessInformation*)(*(byte**)vector + (int)i * 300);
-                res[(int)i] = new VAppProcessInformationManaged(pointer);
-                vector = mWrapped;
+                VAppProcessInformation* pointer = (VAppProcessInformation*)(*(byte**)vector + i * 300);
+                res[i] = new VAppProcessInformationManaged(pointer);
             }
             return res;
         }
@@ -599,7 +596,6 @@ namespace VtpControl.ControlServerModuleLoader
         /// </summary>
         public ModuleLoader()
         {
-            this.mResolveEventHandler = null;
             this.mModules = new LinkedList<ModuleInfo>();
             this.mResolvePath = new LinkedList<String>();
             // The handler is attached once per instance and never detached; Instance keeps a
@@ -685,7 +681,7 @@ namespace VtpControl.ControlServerModuleLoader
                         ConstructorInfo defaultCtor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public, null, new Type[0], null);
                         if (defaultCtor != null)
                         {
-                            module = defaultCtor.Invoke((Object[])null);
+                            module = defaultCtor.Invoke(null);
                         }
                         else
                         {

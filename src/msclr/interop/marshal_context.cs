@@ -109,8 +109,7 @@ namespace msclr.interop
         {
             // Allocates unmanaged UTF-16 memory for the string. The caller's char pointer stays
             // valid only until this object is disposed.
-            IntPtr ip = Marshal.StringToHGlobalUni(_from_object);
-            this._ip = ip;
+            this._ip = Marshal.StringToHGlobalUni(_from_object);
             *_to_object = (char*)_ip.ToPointer();
         }
 
