@@ -26,7 +26,7 @@ public static unsafe partial class NativeRuntime
     /// </summary>
     public static VtpApplicationInfo* CopyApplicationInfo(VtpApplicationInfo* destination, VtpApplicationInfo* source)
     {
-        Buffer.MemoryCopy(source, destination, 252, 252);
+        Buffer.MemoryCopy(source, destination, sizeof(VtpApplicationInfo), sizeof(VtpApplicationInfo));
         CopyStrings(destination);
         return destination;
     }

@@ -13,9 +13,9 @@ namespace ControlServerModuleLoader.Tests
         public void ApplicationRecordsStayRightAfterTheListAndTheSourceAreGone()
         {
             std.VtpApplicationInfoVector source = new std.VtpApplicationInfoVector();
-            source.First = (VtpApplicationInfo*)NativeRuntime.@new(2 * 252u);
+            source.First = (VtpApplicationInfo*)NativeRuntime.@new(2 * (uint)sizeof(VtpApplicationInfo));
             source.Last = source.End = source.First + 2;
-            new Span<byte>(source.First, 2 * 252).Clear();
+            new Span<byte>(source.First, 2 * sizeof(VtpApplicationInfo)).Clear();
             WriteApplication(source.First, "short", "C:\\a", "a.exe", "-x", 1, 2, true, false);
             WriteApplication(source.First + 1, "an application id", "C:\\Program Files\\Long", "C:\\Program Files\\Long\\long.exe", "--long command line", 2, 3, false, true);
 
@@ -37,9 +37,9 @@ namespace ControlServerModuleLoader.Tests
         public void ProcessRecordsAreCopiedAndDisposableEachOnItsOwn()
         {
             std.VAppProcessInformationVector source = new std.VAppProcessInformationVector();
-            source.First = (VAppProcessInformation*)NativeRuntime.@new(2 * 300u);
+            source.First = (VAppProcessInformation*)NativeRuntime.@new(2 * (uint)sizeof(VAppProcessInformation));
             source.Last = source.End = source.First + 2;
-            new Span<byte>(source.First, 2 * 300).Clear();
+            new Span<byte>(source.First, 2 * sizeof(VAppProcessInformation)).Clear();
             *(byte*)source.First = 1;
             *(int*)((byte*)source.First + 264) = 4711;
             *(int*)((byte*)(source.First + 1) + 264) = 815;

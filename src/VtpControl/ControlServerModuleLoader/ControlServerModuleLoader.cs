@@ -37,7 +37,7 @@ namespace VtpControl.ControlServerModuleLoader
             VAppProcessInformation* native = mNative;
             if (native != null)
             {
-                NativeRuntime.delete(native, 300u);
+                NativeRuntime.delete(native, (uint)sizeof(VAppProcessInformation));
                 mNative = null;
             }
         }
@@ -131,7 +131,7 @@ namespace VtpControl.ControlServerModuleLoader
         {
             // Allocates 252 bytes, the element size used by the application info list, before
             // copying into it.
-            VtpApplicationInfo* memory = (VtpApplicationInfo*)NativeRuntime.@new(252u);
+            VtpApplicationInfo* memory = (VtpApplicationInfo*)NativeRuntime.@new((uint)sizeof(VtpApplicationInfo));
             bool constructed = false;
             VtpApplicationInfo* copy;
             // The constructed flag works like a C++ new-expression: if the copy throws, the
@@ -146,7 +146,7 @@ namespace VtpControl.ControlServerModuleLoader
             {
                 if (!constructed)
                 {
-                    NativeRuntime.delete(memory, 252u);
+                    NativeRuntime.delete(memory, (uint)sizeof(VtpApplicationInfo));
                 }
             }
             mNative = copy;
@@ -162,7 +162,7 @@ namespace VtpControl.ControlServerModuleLoader
             if (native != null)
             {
                 NativeRuntime.DestroyApplicationInfo(native);
-                NativeRuntime.delete(native, 252u);
+                NativeRuntime.delete(native, (uint)sizeof(VtpApplicationInfo));
                 mNative = null;
             }
         }
@@ -404,12 +404,12 @@ namespace VtpControl.ControlServerModuleLoader
             std.VtpApplicationInfoVector* vector = mWrapped;
             // The element count is (last - first) / 252; for example 756 bytes between the
             // pointers gives 3 entries.
-            VtpApplicationInfoManaged[] res = new VtpApplicationInfoManaged[(*(byte**)((byte*)vector + sizeof(byte*)) - *(byte**)vector) / 252];
+            VtpApplicationInfoManaged[] res = new VtpApplicationInfoManaged[(*(byte**)((byte*)vector + sizeof(byte*)) - *(byte**)vector) / sizeof(VtpApplicationInfo)];
             for (int i = 0; i < res.Length; i++)
             {
                 // Each element's address is first + i * 252. Every wrapper copies its element, so
                 // the returned array stays valid after this list is disposed.
-                VtpApplicationInfo* pointer = (VtpApplicationInfo*)(*(byte**)vector + i * 252);
+                VtpApplicationInfo* pointer = (VtpApplicationInfo*)(*(byte**)vector + i * sizeof(VtpApplicationInfo));
                 res[i] = new VtpApplicationInfoManaged(pointer);
             }
             return res;
@@ -496,12 +496,12 @@ namespace VtpControl.ControlServerModuleLoader
             std.VAppProcessInformationVector* vector = mWrapped;
             // The element count is (last - first) / 300; for example 600 bytes between the
             // pointers gives 2 entries.
-            VAppProcessInformationManaged[] res = new VAppProcessInformationManaged[(*(byte**)((byte*)vector + sizeof(byte*)) - *(byte**)vector) / 300];
+            VAppProcessInformationManaged[] res = new VAppProcessInformationManaged[(*(byte**)((byte*)vector + sizeof(byte*)) - *(byte**)vector) / sizeof(VAppProcessInformation)];
             for (int i = 0; i < res.Length; i++)
             {
                 // The element address is first + i * 300. Every wrapper copies its element, so
                 // the returned array stays valid after this list is disposed.
-                VAppProcessInformation* pointer = (VAppProcessInformation*)(*(byte**)vector + i * 300);
+                VAppProcessInformation* pointer = (VAppProcessInformation*)(*(byte**)vector + i * sizeof(VAppProcessInformation));
                 res[i] = new VAppProcessInformationManaged(pointer);
             }
             return res;

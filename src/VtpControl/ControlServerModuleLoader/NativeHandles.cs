@@ -10,8 +10,8 @@ namespace VtpControl.ControlServerModuleLoader
         /// </summary>
         public unsafe NativeProcessInfoHandle(VAppProcessInformation* @ref)
         {
-            mNative = (VAppProcessInformation*)NativeRuntime.@new(300u);
-            Buffer.MemoryCopy(@ref, mNative, 300, 300);
+            mNative = (VAppProcessInformation*)NativeRuntime.@new((uint)sizeof(VAppProcessInformation));
+            Buffer.MemoryCopy(@ref, mNative, sizeof(VAppProcessInformation), sizeof(VAppProcessInformation));
         }
 
         /// <summary>
@@ -19,8 +19,8 @@ namespace VtpControl.ControlServerModuleLoader
         /// </summary>
         public unsafe NativeProcessInfoHandle()
         {
-            mNative = (VAppProcessInformation*)NativeRuntime.@new(300u);
-            new Span<byte>(mNative, 300).Clear();
+            mNative = (VAppProcessInformation*)NativeRuntime.@new((uint)sizeof(VAppProcessInformation));
+            new Span<byte>(mNative, sizeof(VAppProcessInformation)).Clear();
         }
     }
 
@@ -31,8 +31,8 @@ namespace VtpControl.ControlServerModuleLoader
         /// </summary>
         public unsafe NativeApplicationInfoHandle()
         {
-            mNative = (VtpApplicationInfo*)NativeRuntime.@new(252u);
-            new Span<byte>(mNative, 252).Clear();
+            mNative = (VtpApplicationInfo*)NativeRuntime.@new((uint)sizeof(VtpApplicationInfo));
+            new Span<byte>(mNative, sizeof(VtpApplicationInfo)).Clear();
         }
     }
 }
