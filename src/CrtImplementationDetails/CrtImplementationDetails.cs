@@ -82,12 +82,12 @@ namespace CrtImplementationDetails
             // produces readable output on the exception and it's
             // nested up-call exception.
             String exceptionToStringValue = InnerException != null ? InnerException.ToString() : String.Empty;
-            String stackTraceString = NestedException != null ? NestedException.ToString() : String.Empty;
+            String nestedExceptionString = NestedException != null ? NestedException.ToString() : String.Empty;
             Object[] parameters = new Object[4];
             parameters[0] = GetType();
             parameters[1] = Message != null ? Message : String.Empty;
             parameters[2] = exceptionToStringValue != null ? exceptionToStringValue : String.Empty;
-            parameters[3] = stackTraceString != null ? stackTraceString : String.Empty;
+            parameters[3] = nestedExceptionString != null ? nestedExceptionString : String.Empty;
             return String.Format(formatString, parameters);
         }
 
